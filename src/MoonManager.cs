@@ -308,7 +308,7 @@ namespace MoonTiers
         {
             // Keys are copied first because Apply calls Register, which may add to Entries during
             // the loop.
-            foreach (SelectableLevel l in Entries.Keys.ToList()) Apply(l, save: false);
+            foreach (SelectableLevel l in Entries.Keys.ToList()) Apply(l, saveScaling: false);
             AutoScaling.SaveIfChanged();
         }
 

@@ -10,7 +10,7 @@ using UnityEngine;
 namespace MoonTiers
 {
     [BepInPlugin(GUID, NAME, VERSION)]
-    public class Plugin : BaseUnityPlugin
+    public partial class Plugin : BaseUnityPlugin
     {
         /// <summary>
         /// Other mods name this GUID for their dependencies; changing it breaks them.
@@ -19,14 +19,7 @@ namespace MoonTiers
         public const string NAME = "MoonTiers";
         public const string VERSION = "2.0.4";
 
-        internal static Plugin Instance;
-        internal static ManualLogSource Log;
-
-        internal static ConfigEntry<string> TierFormat;
-        internal static ConfigEntry<bool> ReloadOnRoute;
-        internal static ConfigEntry<bool> WriteReferenceFile;
         internal static ConfigEntry<string> LockedMessage, LockedTag;
-        internal static ConfigEntry<PurchaseMode> DefaultPurchaseMode;
         internal static ConfigEntry<string> OwnedTag;
 
         // Other moon price mods also write moon prices, so whichever runs last wins.
@@ -50,40 +43,6 @@ namespace MoonTiers
                                    ". Set prices in one place only.");
             }
             catch { /* cosmetic check, never let it block loading */ }
-        }
-
-        void Awake()
-        {
-            Instance = this;
-            Log = Logger;
-
-            // Used as a composite format with the tier as argument 0, so the text must be a valid
-            // format string.
-            TierFormat = Config.Bind("General", "Tier Format", "{0:0.00}",
-                "How the tier is shown where the Hazard Level letter used to be. {0} is the tier number.\n" +
-                "Examples: \"{0:0.00}\" -> 6.28 | \"Tier {0:0.00}\" -> Tier 6.28 | \"{0:0.0}\" -> 6.3");
-            ReloadOnRoute = Config.Bind("General", "Reload Config On Route", true,
-                "Re-read this file every time you route to / land on a moon, so you can tweak values mid-session without restarting.");
-            WriteReferenceFile = Config.Bind("General", "Write Reference File", true,
-                "Writes BepInEx/config/MoonTiers_Reference.txt listing every enemy name and interior name you can use below (includes modded ones).");
-            LockedMessage = Config.Bind("General", "Locked Message", "{0} is locked. Unlock a higher tier to travel here.",
-                "Terminal message when someone tries to route to a locked moon. {0} is the moon's name.");
-            LockedTag = Config.Bind("General", "Locked Tag", "[LOCKED]",
-                "Added after a locked moon's name in the MOONS list. Leave empty to show nothing.");
-            DefaultPurchaseMode = Config.Bind("General", "Purchase Mode", PurchaseMode.Vanilla,
-                "How paid moons work for every moon whose own Purchase Mode is Default.\n" +
-                "Vanilla   = you pay every time you route there (the trip is only 'free' while you're already orbiting it).\n" +
-                "Permanent = pay once, then routing there is free for the rest of the run (until you get fired). Saved with your save file.");
-            OwnedTag = Config.Bind("General", "Owned Tag", "[OWNED]",
-                "Added after a permanently purchased moon's name in the MOONS list. Leave empty to show nothing.");
-
-            // Settings and moon entries are set up before Hooks.ApplyAll, since the hooked methods
-            // read them.
-            AutoScaling.Bind(Config);
-            MoonManager.Init();
-            Hooks.ApplyAll();
-            Log.LogInfo("MoonTiers 2.0.4 loaded.");
-            WarnAboutPriceMods();
         }
     }
 }

@@ -9,11 +9,10 @@ namespace MoonTiers
     /// The GUID is also the Harmony id used at the end of Awake, so patches from this plugin can be
     /// found or removed under the same name.
     /// </summary>
-    [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
     [BepInDependency("BMX.LobbyCompatibility", BepInDependency.DependencyFlags.HardDependency)]
-    public class Plugin : BaseUnityPlugin
+    public partial class Plugin : BaseUnityPlugin
     {
-        public const string PluginGuid = "ExampleAuthor.MoonTiers";
+        public const string PluginGuid = GUID;
         public const string PluginName = "MoonTiers";
         public const string PluginVersion = "2.0.4";
 
@@ -90,7 +89,7 @@ namespace MoonTiers
             // decimal point is always '.'; if the text throws FormatException, "0.00" is used
             // instead.
             TierFormat = Config.Bind(general, "Hazard Level Format", M.DefaultTierFormat,
-                "How a moon's Tier number is written in the Hazard Level slot. Simple .NET format text: \"0.00\" = 6.28. Per-moon override: Tier Format.");
+                "How a moon's Tier number is written in the Hazard Level slot. Composite .NET format text, {0} being the Tier: \"{0:0.00}\" = 6.28. Per-moon override: Tier Format.");
             WriteReferenceFile = Config.Bind(general, "Write Reference File", true,
                 "Writes MoonTiers_Reference.txt in the BepInEx config folder every launch, listing every interior, enemy and scrap item you can name in the moon files. Safe to delete.");
 
@@ -134,6 +133,16 @@ namespace MoonTiers
             ReloadOnRoute = Config.Bind(extra, "Reload Config When Routing", true,
                 "true = the host reloads MoonTiers.Moons.cfg from disk and reapplies everything every time a route confirm window opens, so edits take effect without waiting for the next save load. Takes effect with a one-screen delay (the game asks while the ship is parked above the planet and applies destinations a screen later). Only other moons reload; the one you are at keeps the values it arrived with.");
 
+            LockedMessage = Config.Bind("General", "Locked Message", "{0} is locked. Unlock a higher tier to travel here.",
+                "Terminal message when someone tries to route to a locked moon. {0} is the moon's name.");
+            LockedTag = Config.Bind("General", "Locked Tag", "[LOCKED]",
+                "Added after a locked moon's name in the MOONS list. Leave empty to show nothing.");
+            OwnedTag = Config.Bind("General", "Owned Tag", "[OWNED]",
+                "Added after a permanently purchased moon's name in the MOONS list. Leave empty to show nothing.");
+
+            // Settings and moon entries are set up before Hooks.ApplyAll, since the hooked methods
+            // read them.
+            AutoScaling.Bind(Config);
             // Init must run before Reload: Reload calls MoonConfig.Reload, and MoonConfig only
             // exists after Init.
             MoonManager.Init();
@@ -141,7 +150,9 @@ namespace MoonTiers
             // moon's tier is shown once it gets its section.
             MoonManager.Reload();
 
-            new Harmony(PluginGuid).PatchAll();
+            Hooks.ApplyAll();
+            Log.LogInfo("MoonTiers 2.0.4 loaded.");
+            WarnAboutPriceMods();
         }
     }
 }

@@ -32,7 +32,7 @@ namespace MoonTiers
             if (MoonManager.Entries.TryGetValue(level, out var e) && e.Enabled.Value
                 && e.PurchaseMode.Value != MoonPurchaseMode.Default)
                 return e.PurchaseMode.Value == MoonPurchaseMode.Permanent;
-            return Plugin.DefaultPurchaseMode.Value == PurchaseMode.Permanent;
+            return Plugin.PurchaseModeSetting.Value == PurchaseMode.Permanent;
         }
         internal static bool IsOwned(SelectableLevel level)
             => level != null && IsPermanent(level) && Purchased.Contains(level.PlanetName);

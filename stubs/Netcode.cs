@@ -1,0 +1,137 @@
+// Stand-in for Unity Netcode for GameObjects (Unity.Netcode) and the allocator enum of Unity.Collections:
+// the network manager, named messages, buffers that really serialize, and spawned network objects.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using UnityEngine;
+
+namespace Unity.Collections
+{
+    public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
+}
+
+namespace Unity.Netcode
+{
+    public enum NetworkDelivery { Unreliable, UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced }
+
+    public class NetworkBehaviour : MonoBehaviour { }
+
+    public class NetworkObject : MonoBehaviour
+    {
+        internal static readonly Dictionary<ulong, NetworkObject> Spawned = new Dictionary<ulong, NetworkObject>();
+        static ulong lastId;
+
+        public ulong NetworkObjectId { get; private set; }
+
+        public void Spawn()
+        {
+            NetworkObjectId = ++lastId;
+            Spawned[NetworkObjectId] = this;
+        }
+
+        public void Despawn() => Spawned.Remove(NetworkObjectId);
+    }
+
+    public struct NetworkObjectReference
+    {
+        readonly ulong id;
+
+        public NetworkObjectReference(NetworkObject networkObject) { id = networkObject.NetworkObjectId; }
+
+        public static implicit operator NetworkObjectReference(NetworkObject networkObject) => new NetworkObjectReference(networkObject);
+
+        /// <summary>False once the object is despawned.</summary>
+        public bool TryGet(out NetworkObject networkObject, NetworkManager networkManager = null)
+            => NetworkObject.Spawned.TryGetValue(id, out networkObject);
+    }
+
+    public class NetworkManager : MonoBehaviour
+    {
+        public const ulong ServerClientId = 0;
+
+        public NetworkManager(bool isServer)
+        {
+            IsServer = isServer;
+            CustomMessagingManager = new CustomMessagingManager(this);
+            Singleton = this;
+        }
+
+        public static NetworkManager Singleton { get; private set; }
+        public bool IsServer { get; }
+        public ulong LocalClientId { get; internal set; }
+        public CustomMessagingManager CustomMessagingManager { get; }
+    }
+
+    public class CustomMessagingManager
+    {
+        public delegate void HandleNamedMessageDelegate(ulong senderClientId, FastBufferReader messagePayload);
+
+        readonly NetworkManager manager;
+        readonly Dictionary<string, HandleNamedMessageDelegate> handlers = new Dictionary<string, HandleNamedMessageDelegate>();
+
+        internal CustomMessagingManager(NetworkManager manager) { this.manager = manager; }
+
+        public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback) => handlers[name] = callback;
+
+        /// <summary>A message to this process's own client id reaches its own handler; there are no other peers.</summary>
+        public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream,
+            NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
+        {
+            if (clientId == manager.LocalClientId) Deliver(messageName, clientId, messageStream.ToArray());
+        }
+
+        internal void Deliver(string messageName, ulong senderClientId, byte[] payload)
+        {
+            if (handlers.TryGetValue(messageName, out HandleNamedMessageDelegate handler))
+                using (var reader = new FastBufferReader(payload)) handler(senderClientId, reader);
+        }
+    }
+
+    /// <summary>A struct over a shared buffer, as Unity's is over native memory, so copies write to one buffer.</summary>
+    public struct FastBufferWriter : IDisposable
+    {
+        readonly MemoryStream buffer;
+        readonly int capacity;
+
+        public FastBufferWriter(int size, Unity.Collections.Allocator allocator, int maxSize = -1)
+        {
+            buffer = new MemoryStream();
+            capacity = Math.Max(size, maxSize);
+        }
+
+        public void WriteValueSafe(in byte value) => Write(new[] { value });
+
+        /// <summary>The length, then each character in two bytes.</summary>
+        public void WriteValueSafe(string s, bool oneByteChars = false)
+        {
+            Write(BitConverter.GetBytes((uint)s.Length));
+            Write(Encoding.Unicode.GetBytes(s));
+        }
+
+        void Write(byte[] bytes)
+        {
+            if (buffer.Length + bytes.Length > capacity) throw new OverflowException("Writing past the end of the buffer");
+            buffer.Write(bytes, 0, bytes.Length);
+        }
+
+        public byte[] ToArray() => buffer.ToArray();
+
+        public void Dispose() { }
+    }
+
+    public struct FastBufferReader : IDisposable
+    {
+        readonly BinaryReader reader;
+
+        public FastBufferReader(byte[] buffer) { reader = new BinaryReader(new MemoryStream(buffer)); }
+
+        public void ReadValueSafe(out string s, bool oneByteChars = false)
+        {
+            int length = (int)reader.ReadUInt32();
+            s = Encoding.Unicode.GetString(reader.ReadBytes(length * 2));
+        }
+
+        public void Dispose() { }
+    }
+}
