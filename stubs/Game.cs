@@ -125,7 +125,8 @@ public class StartOfRound : NetworkBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Start()
     {
-        ChangeLevel(currentLevelID);
+        currentLevel = levels.First(l => l.levelID == currentLevelID);
+        SetMapScreenInfoToCurrentLevel();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -1,0 +1,159 @@
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace MoonTiers.Tests
+{
+    /// <summary>One test a job, each played through the example host.</summary>
+    public class JobTests
+    {
+        [Fact]
+        public void Load_binds_the_settings_creates_the_moon_file_and_applies_every_hook()
+        {
+            using var game = new Game();
+            Assert.Contains("All 17 game hooks applied.", game.Startup);
+            Assert.Contains("MoonTiers 2.0.4 loaded.", game.Startup);
+            string general = game.Read(Game.General);
+            Assert.Contains("Hazard Level Format = {0:0.00}", general);
+            Assert.Contains("Locked Tag = [LOCKED]", general);
+            Assert.Contains("Scrap Count Scaling = FollowInteriorSize", general);
+            Assert.Contains("[Nimbus]", game.Read(Game.Moons));
+        }
+
+        [Fact]
+        public void Every_moon_gets_a_section_with_its_vanilla_values()
+        {
+            using var game = new Game();
+            string nimbus = Section(game.Read(Game.Moons), "Nimbus");
+            Assert.Contains("Tier = 3\n", nimbus);
+            Assert.Contains("Min Scrap Count = 12\n", nimbus);
+            Assert.Contains("Max Scrap Count = 15\n", nimbus);
+            Assert.Contains("Interior Size = 1.3\n", nimbus);
+            Assert.Contains("Inside Enemies = Centipede:30, Flowerman:15\n", nimbus);
+            Assert.Contains("Interiors = Facility:100, Mansion:100\n", nimbus);
+            Assert.Contains("Scrap Items = Cash register:20, Toy robot:30, Brass bell:30\n", nimbus);
+            Assert.Contains("[Verdance]", game.Read(Game.Moons));
+        }
+
+        [Fact]
+        public void The_tier_takes_the_hazard_level_slot_and_follows_edits()
+        {
+            using var game = Game.With((Game.Moons, "Nimbus", "Tier", "6.283"));
+            Assert.Contains("[map] Orbiting: 77 Nimbus | Hazard Level: 6.28", game.Play("nimbus", "confirm"));
+            game.Set(Game.Moons, "Nimbus", "Tier", "-1");
+            Assert.Contains("[map] Orbiting: 77 Nimbus | Hazard Level: B", game.Type("nimbus"));
+            game.Set(Game.Moons, "Nimbus", "Tier", "4");
+            Assert.Contains("[map] Orbiting: 77 Nimbus | Hazard Level: 4.00", game.Type("nimbus"));
+            game.Set(Game.Moons, "Nimbus", "Enabled", "false");
+            Assert.Contains("[map] Orbiting: 77 Nimbus | Hazard Level: B", game.Type("nimbus"));
+        }
+
+        [Fact]
+        public void Routing_and_landing_apply_the_moon_values()
+        {
+            using var game = Game.With(
+                (Game.Moons, "Nimbus", "Min Scrap Count", "3"), (Game.Moons, "Nimbus", "Max Scrap Count", "3"),
+                (Game.Moons, "Nimbus", "Interior Size", "2.5"), (Game.Moons, "Nimbus", "Interior Power", "1"),
+                (Game.Moons, "Nimbus", "Exterior Power", "2"), (Game.Moons, "Nimbus", "Daytime Power", "3"),
+                (Game.Moons, "Nimbus", "Inside Enemies", "Spectre:5, Nobody:3"), (Game.Moons, "Nimbus", "Outside Enemies", "Flowerman:2"),
+                (Game.Moons, "Nimbus", "Daytime Enemies", ""), (Game.Moons, "Nimbus", "Interiors", "Mineshaft:1"),
+                (Game.Moons, "Nimbus", "Scrap Items", "Gold bar:1"));
+            string landed = game.Play("nimbus", "confirm", "land");
+            Assert.Contains("no enemy called \"Nobody\"", landed);
+            Assert.Contains("Landed on 77 Nimbus: interior Level3Flow, size 2.50", landed);
+            Assert.Contains("Power: inside 1, outside 2, daytime 3", landed);
+            Assert.Contains("Inside enemies: Spectre:5\n", landed);
+            Assert.Contains("Outside enemies: Flowerman:2\n", landed);
+            Assert.Contains("Daytime enemies: none", landed);
+            Assert.Matches(@"Scrap: 3 pieces worth \d+ total \(Gold bar \d+, Gold bar \d+, Gold bar \d+\)", landed);
+        }
+
+        [Fact]
+        public void Edits_count_at_the_next_route_and_landing_without_a_restart()
+        {
+            using var game = Game.With();
+            game.Play("nimbus", "confirm");
+            game.Set(Game.Moons, "Nimbus", "Min Scrap Count", "2");
+            game.Set(Game.Moons, "Nimbus", "Max Scrap Count", "2");
+            Assert.Contains("Scrap: 2 pieces", game.Type("land"));
+            game.Type("leave");
+            game.Set(Game.Moons, "Nimbus", "Locked", "true");
+            Assert.Contains("Nimbus is locked.", game.Type("nimbus"));
+        }
+
+        [Fact]
+        public void The_reference_file_lists_interiors_enemies_and_scrap()
+        {
+            using var game = new Game();
+            string reference = game.Read("MoonTiers_Reference.txt");
+            Assert.Contains("#1  Mansion  (also: Level2Flow)", reference);
+            Assert.Contains("#3  GrottoFlow", reference);
+            Assert.Matches(@"Spectre +\| inside, power 2, max 2", reference);
+            Assert.Matches(@"Manticoil +\| daytime, power 1, max 10", reference);
+            Assert.Matches(@"Gold bar +\| 102-210", reference);
+        }
+
+        [Fact]
+        public void A_total_scrap_value_range_sets_the_pieces_and_is_checked_later()
+        {
+            using var game = Game.With((Game.Moons, "Nimbus", "Min Total Scrap Value", "500"), (Game.Moons, "Nimbus", "Max Total Scrap Value", "500"));
+            Assert.Matches(@"Scrap: \d+ pieces worth 500 total", game.Play("nimbus", "confirm", "land"));
+            Assert.DoesNotContain("Scrap check", game.Type("wait 3"));
+            Assert.Matches(@"Scrap check: \d+ pieces worth 500 total, as set\.", game.Type("wait 1"));
+        }
+
+        [Fact]
+        public void Auto_scaling_from_one_anchor_writes_the_moon_file_once()
+        {
+            using var game = Game.With((Game.General, "Auto Scaling", "Enabled", "true"), (Game.General, "Auto Scaling", "Base Moon", "Nimbus"),
+                (Game.General, "Auto Scaling", "Scale Min/Max Total Scrap Value", "false"));
+            Assert.Contains("Auto Scaling active: from Nimbus (tier 3.00) upward", game.Startup);
+            Assert.Contains("Auto Scaling preview (highest tier ", game.Startup);
+            Assert.Single(Regex.Matches(game.Startup, "Auto Scaling: updated moon values written"));
+            string verdance = Section(game.Read(Game.Moons), "Verdance");
+            Assert.Contains("Interior Size = 1.5\n", verdance);
+            Assert.Contains("Min Scrap Count = 14\n", verdance);
+            Assert.Contains("Max Scrap Count = 17\n", verdance);
+            Assert.Contains("Interior Power = 9\n", verdance);
+            Assert.Contains("Scrap Value Multiplier = 1.62\n", verdance);
+            Assert.Contains("Interior Size = 1.3\n", Section(game.Read(Game.Moons), "Nimbus"));
+        }
+
+        [Fact]
+        public void The_terminal_hides_tags_refuses_and_charges_the_route_price()
+        {
+            using var game = Game.With((Game.Moons, "Nimbus", "Hidden", "true"), (Game.Moons, "Nimbus", "Route Price", "5"),
+                (Game.Moons, "Verdance", "Locked", "true"));
+            string moons = game.Type("moons");
+            Assert.DoesNotContain("Nimbus", moons);
+            Assert.Contains("* Titan (Foggy)\n", moons);
+            Assert.Contains("* Verdance [LOCKED] \n", moons);
+            Assert.Contains("Verdance is locked. Unlock a higher tier to travel here.", game.Type("verdance"));
+            Assert.Contains("[There was no action supplied with the word.]", game.Type("confirm"));
+            Assert.Contains("The cost to route to 77 Nimbus is 5.", game.Type("nimbus"));
+            Assert.Contains("Your new balance is 995.", game.Type("confirm"));
+        }
+
+        [Fact]
+        public void A_permanent_purchase_routes_free_and_survives_a_restart()
+        {
+            using var game = Game.With((Game.General, "A. General", "Purchase Mode", "Permanent"));
+            Assert.Contains("Your new balance is 750.", game.Play("nimbus", "confirm"));
+            game.Play("verdance", "confirm");
+            Assert.Contains("* Nimbus [OWNED] (Stormy)", game.Type("moons"));
+            Assert.Contains("The cost to route to 77 Nimbus is 0.", game.Type("nimbus"));
+            Assert.Contains("Your new balance is 350.", game.Type("confirm"));
+            game.Type("save");
+            game.Quit();
+            using var again = new Game(game.Dir);
+            Assert.Contains("Loaded 2 permanently purchased moon(s) from the save.", again.Startup);
+            Assert.Contains("* Nimbus [OWNED]", again.Type("moons"));
+        }
+
+        static string Section(string file, string name)
+        {
+            int at = file.IndexOf($"[{name}]\n");
+            int end = file.IndexOf("\n[", at + 1);
+            return file.Substring(at, (end < 0 ? file.Length : end) - at);
+        }
+    }
+}
