@@ -15,7 +15,7 @@ namespace MoonTiers.Tests
 
         public HostInProcess()
         {
-            Host = new Host(dir, Path.Combine(AppContext.BaseDirectory, "content.txt"), 1000, "LCSaveFile1");
+            Host = new Host(dir, Path.Combine(AppContext.BaseDirectory, "content.txt"), 100000, "LCSaveFile1");
             Host.Start();
         }
 
@@ -85,6 +85,21 @@ namespace MoonTiers.Tests
             Assert.Equal(wanted, piece.scrapValue);
             Assert.DoesNotContain("Scrap received", log);
             game.Play("leave");
+        }
+
+        [Fact]
+        public void The_host_refunds_a_route_to_an_owned_moon_that_a_client_paid_for()
+        {
+            Plugin.PurchaseModeSetting.Value = PurchaseMode.Permanent;
+            try
+            {
+                game.Play("leave", "verdance", "confirm");
+                Terminal terminal = game.Host.Terminal;
+                int credits = terminal.groupCredits;
+                game.Host.Ship.ChangeLevelServerRpc(game.Level("404 Verdance").levelID, credits - 400);
+                Assert.Equal(credits, terminal.groupCredits);
+            }
+            finally { Plugin.PurchaseModeSetting.Value = PurchaseMode.Vanilla; }
         }
     }
 }

@@ -93,6 +93,15 @@ namespace MoonTiers.Tests
 
         public string Read(string name) => File.ReadAllText(Path.Combine(Dir, "BepInEx", "config", name));
 
+        /// <summary>One section of the moon file, its header included.</summary>
+        public string Section(string name)
+        {
+            string file = Read(Moons);
+            int at = file.IndexOf($"[{name}]\n");
+            int end = file.IndexOf("\n[", at + 1);
+            return file.Substring(at, (end < 0 ? file.Length : end) - at);
+        }
+
         /// <summary>Ends the host; the game folder stays for a restart.</summary>
         public void Quit()
         {

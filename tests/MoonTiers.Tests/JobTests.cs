@@ -23,7 +23,7 @@ namespace MoonTiers.Tests
         public void Every_moon_gets_a_section_with_its_vanilla_values()
         {
             using var game = new Game();
-            string nimbus = Section(game.Read(Game.Moons), "Nimbus");
+            string nimbus = game.Section("Nimbus");
             Assert.Contains("Tier = 3\n", nimbus);
             Assert.Contains("Min Scrap Count = 12\n", nimbus);
             Assert.Contains("Max Scrap Count = 15\n", nimbus);
@@ -59,6 +59,7 @@ namespace MoonTiers.Tests
                 (Game.Moons, "Nimbus", "Scrap Items", "Gold bar:1"));
             string landed = game.Play("nimbus", "confirm", "land");
             Assert.Contains("no enemy called \"Nobody\"", landed);
+            Assert.Contains("Spawning scrap: count 3-3,", landed);
             Assert.Contains("Landed on 77 Nimbus: interior Level3Flow, size 2.50", landed);
             Assert.Contains("Power: inside 1, outside 2, daytime 3", landed);
             Assert.Contains("Inside enemies: Spectre:5\n", landed);
@@ -109,13 +110,13 @@ namespace MoonTiers.Tests
             Assert.Contains("Auto Scaling active: from Nimbus (tier 3.00) upward", game.Startup);
             Assert.Contains("Auto Scaling preview (highest tier ", game.Startup);
             Assert.Single(Regex.Matches(game.Startup, "Auto Scaling: updated moon values written"));
-            string verdance = Section(game.Read(Game.Moons), "Verdance");
+            string verdance = game.Section("Verdance");
             Assert.Contains("Interior Size = 1.5\n", verdance);
             Assert.Contains("Min Scrap Count = 14\n", verdance);
             Assert.Contains("Max Scrap Count = 17\n", verdance);
             Assert.Contains("Interior Power = 9\n", verdance);
             Assert.Contains("Scrap Value Multiplier = 1.62\n", verdance);
-            Assert.Contains("Interior Size = 1.3\n", Section(game.Read(Game.Moons), "Nimbus"));
+            Assert.Contains("Interior Size = 1.3\n", game.Section("Nimbus"));
         }
 
         [Fact]
@@ -147,13 +148,6 @@ namespace MoonTiers.Tests
             using var again = new Game(game.Dir);
             Assert.Contains("Loaded 2 permanently purchased moon(s) from the save.", again.Startup);
             Assert.Contains("* Nimbus [OWNED]", again.Type("moons"));
-        }
-
-        static string Section(string file, string name)
-        {
-            int at = file.IndexOf($"[{name}]\n");
-            int end = file.IndexOf("\n[", at + 1);
-            return file.Substring(at, (end < 0 ? file.Length : end) - at);
         }
     }
 }
