@@ -94,7 +94,7 @@ namespace MoonTiers
             // Does nothing for a level without a section and snapshot, so calling it before
             // Register is harmless.
             if (level == null || !Entries.TryGetValue(level, out MoonEntry e) || !Snapshots.TryGetValue(level, out VanillaSnapshot snap)) return;
-            string value = e.Enabled.Value && e.Tier.Value >= 0f ? FormatTier(e.Tier.Value) : snap.RiskLevel;
+            string value = Plugin.ConfigEnabled.Value && e.Enabled.Value && e.Tier.Value >= 0f ? FormatTier(e.Tier.Value) : snap.RiskLevel;
             // Skipping an unchanged value avoids re-running the ship screen refresh on every
             // reload.
             if (level.riskLevel == value) return;
@@ -130,7 +130,7 @@ namespace MoonTiers
         {
             if (levels == null) return;
             // Distinct lets a list with the same level twice create only one section.
-            List<SelectableLevel> list = levels.Where(l => l != null).Distinct().ToList();
+            List<SelectableLevel> list = levels.Where(l => l != null && !LeftAlone(l)).Distinct().ToList();
             // Worked out before registering, because once Register has run every level would
             // already be in Entries.
             List<string> fresh = list.Where(l => !Entries.ContainsKey(l)).Select(l => l.PlanetName).ToList();
@@ -321,6 +321,14 @@ namespace MoonTiers
         internal static void Apply(SelectableLevel level, bool saveScaling)
         {
             if (level == null) return;
+            // A game's own moon that MoonTiers leaves alone gets its vanilla values back and no
+            // section in use; listeners are told with -1.
+            if (LeftAlone(level))
+            {
+                if (Entries.Remove(level)) Restore(level, Snapshots[level]);
+                MoonTiersAPI.Raise(level);
+                return;
+            }
             Register(level);
             MoonEntry e = Entries[level];
             VanillaSnapshot snap = Snapshots[level];
@@ -330,7 +338,7 @@ namespace MoonTiers
 
             // A disabled moon gets its snapshot back and its original letter, but listeners are
             // still told that it was applied.
-            if (!e.Enabled.Value)
+            if (!e.Enabled.Value || !Plugin.ConfigEnabled.Value)
             {
                 Restore(level, snap);
                 MoonTiersAPI.Raise(level);
@@ -541,7 +549,7 @@ namespace MoonTiers
             return names;
         }
 
-        private static string InteriorDisplayName(int id, List<string> names)
+        internal static string InteriorDisplayName(int id, List<string> names)
         {
             // Ids outside the list are written as "#id" so they still read back as the same
             // number.
@@ -597,6 +605,18 @@ namespace MoonTiers
                 default: return -1f;
             }
         }
+
+        // The game's own moons, as the "Use MoonTiers On Vanilla Moons" description names them.
+        private static readonly HashSet<string> VanillaMoons = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        {
+            "Experimentation", "Assurance", "Vow", "March", "Adamance", "Gloom", "Liquidation", "Dine", "Offense", "Rend", "Titan"
+        };
+
+        /// <summary>
+        /// A game's own moon while "Use MoonTiers On Vanilla Moons" is off or Hard Ignore is on.
+        /// </summary>
+        internal static bool LeftAlone(SelectableLevel level)
+            => (!Plugin.IgnoreDefaultMoons.Value || Plugin.HardIgnoreDefaultMoons.Value) && VanillaMoons.Contains(TerminalControl.ShortName(level.PlanetName));
 
         // Two moons with the same name would both write to one section, and whichever saved
         // last would overwrite the other. Nobody opens a config file to see that happen.

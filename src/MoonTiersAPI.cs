@@ -27,7 +27,7 @@ namespace MoonTiers
         {
             // A null level, an unregistered level and a registered but disabled moon all report
             // -1, so callers cannot tell the three apart.
-            if (level == null || !MoonManager.Entries.TryGetValue(level, out MoonEntry entry) || !entry.Enabled.Value)
+            if (level == null || !MoonManager.Entries.TryGetValue(level, out MoonEntry entry) || !entry.Enabled.Value || !Plugin.ConfigEnabled.Value)
                 return -1f;
             return entry.Tier.Value;
         }

@@ -98,7 +98,7 @@ namespace MoonTiers
             pendingMoon = level != null ? level.PlanetName : "?";
             if (level == null || !MoonManager.Entries.TryGetValue(level, out var entry))
                 { Plugin.Log.LogWarning($"[{pendingMoon}] Scrap is spawning but this moon has no MoonTiers section; scrap value left alone."); return; }
-            if (!entry.Enabled.Value) return;
+            if (!entry.Enabled.Value || !Plugin.ConfigEnabled.Value) return;
             // A negative multiplier counts as 0; since every piece is later floored at 1, that
             // gives value 1 per piece.
             pendingMult = Math.Max(0f, entry.ScrapValueMultiplier.Value);

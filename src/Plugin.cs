@@ -133,6 +133,13 @@ namespace MoonTiers
             ReloadOnRoute = Config.Bind(extra, "Reload Config When Routing", true,
                 "true = the host reloads MoonTiers.Moons.cfg from disk and reapplies everything every time a route confirm window opens, so edits take effect without waiting for the next save load. Takes effect with a one-screen delay (the game asks while the ship is parked above the planet and applies destinations a screen later). Only other moons reload; the one you are at keeps the values it arrived with.");
 
+            // Hard Ignore only restores vanilla moons that MoonTiers is used on.
+            if (HardIgnoreDefaultMoons.Value && !IgnoreDefaultMoons.Value)
+            {
+                HardIgnoreDefaultMoons.Value = false;
+                Log.LogInfo("Hard Ignore set back to false: Use MoonTiers On Vanilla Moons is off, so the vanilla moons already keep their own values.");
+            }
+
             LockedMessage = Config.Bind("General", "Locked Message", "{0} is locked. Unlock a higher tier to travel here.",
                 "Terminal message when someone tries to route to a locked moon. {0} is the moon's name.");
             LockedTag = Config.Bind("General", "Locked Tag", "[LOCKED]",

@@ -26,7 +26,7 @@ namespace MoonTiers
 
         internal static bool IsPermanent(SelectableLevel level)
         {
-            if (level == null) return false;
+            if (level == null || !Plugin.ConfigEnabled.Value || MoonManager.LeftAlone(level)) return false;
             // A moon's own mode wins only when its entry is enabled and not Default; otherwise the
             // global Purchase Mode decides.
             if (MoonManager.Entries.TryGetValue(level, out var e) && e.Enabled.Value

@@ -36,7 +36,7 @@ namespace MoonTiers
 
         private static bool Check(SelectableLevel level, Dictionary<SelectableLevel, bool> overrides, Func<MoonEntry, bool> setting)
         {
-            if (level == null) return false;
+            if (level == null || !Plugin.ConfigEnabled.Value) return false;
             if (overrides.TryGetValue(level, out bool value)) return value;
             return MoonManager.Entries.TryGetValue(level, out MoonEntry e) && e.Enabled.Value && setting(e);
         }
@@ -56,9 +56,39 @@ namespace MoonTiers
         /// </summary>
         internal static int OverridePrice(SelectableLevel level)
         {
+            if (level == null || !Plugin.ConfigEnabled.Value || MoonManager.LeftAlone(level)) return -1;
             if (PurchaseTracker.IsOwned(level)) return 0;
-            return level != null && MoonManager.Entries.TryGetValue(level, out MoonEntry e) && e.Enabled.Value && e.RoutePrice.Value >= 0
-                ? e.RoutePrice.Value : -1;
+            bool own = MoonManager.Entries.TryGetValue(level, out MoonEntry e) && e.Enabled.Value;
+            // Free covers every moon whose own Purchase Mode is Default.
+            if (Plugin.PurchaseModeSetting.Value == PurchaseMode.Free && (!own || e.PurchaseMode.Value == MoonPurchaseMode.Default)) return 0;
+            return own && e.RoutePrice.Value >= 0 ? e.RoutePrice.Value : -1;
+        }
+
+        /// <summary>
+        /// The ROUTING TO line for a handled moon's route page, with the parts that Show Moon Info's
+        /// switches turn on; empty when it is off.
+        /// </summary>
+        internal static string RoutingInfo(SelectableLevel level)
+        {
+            if (level == null || !Plugin.ConfigEnabled.Value || !Plugin.ShowMoonInfo.Value
+                || !MoonManager.Entries.TryGetValue(level, out MoonEntry e) || !e.Enabled.Value) return "";
+            var parts = new List<string>();
+            if (Plugin.ShowScrap.Value) parts.Add($"scrap {level.minScrap}-{level.maxScrap - 1}");
+            if (Plugin.ShowValues.Value)
+                parts.Add(e.MinTotalScrapValue.Value >= 0 && e.MaxTotalScrapValue.Value >= 0
+                    ? $"value {e.MinTotalScrapValue.Value}-{Math.Max(e.MinTotalScrapValue.Value, e.MaxTotalScrapValue.Value)} total"
+                    : FormattableString.Invariant($"value x{e.ScrapValueMultiplier.Value:0.##}"));
+            if (Plugin.ShowInteriors.Value)
+            {
+                List<string> names = MoonManager.GetInteriorNames();
+                IntWithRarity[] flows = level.dungeonFlowTypes.Where(f => f != null && f.rarity > 0).ToArray();
+                parts.Add("interiors " + string.Join(", ", flows.Select(f =>
+                    $"{MoonManager.InteriorDisplayName(f.id, names)} {Math.Round(100.0 * f.rarity / flows.Sum(x => x.rarity))}%")));
+            }
+            if (Plugin.ShowPower.Value)
+                parts.Add($"power {level.maxEnemyPowerCount} inside / {level.maxOutsideEnemyPowerCount} outside / {level.maxDaytimeEnemyPowerCount} daytime");
+            if (Plugin.ShowSize.Value) parts.Add(FormattableString.Invariant($"size x{level.factorySizeMultiplier:0.##}"));
+            return $"ROUTING TO {ShortName(level.PlanetName)}: {string.Join(" | ", parts)}\n";
         }
 
         /// <summary>
@@ -164,9 +194,11 @@ namespace MoonTiers
             __instance.moonsCatalogueList = catalogue.Where(l => !TerminalControl.IsHidden(l)).ToArray();
         }
 
-        // Puts the catalogue back and tags locked and owned moons after their names.
-        static void Terminal_TextPostProcess(Terminal __instance, ref string __result, SelectableLevel[] __state)
+        // A route page gets its ROUTING TO line; the MOONS list gets its catalogue back and tags
+        // after locked and owned moons' names.
+        static void Terminal_TextPostProcess(Terminal __instance, TerminalNode node, ref string __result, SelectableLevel[] __state)
         {
+            if (node != null && node.buyRerouteToMoon == -2) __result += TerminalControl.RoutingInfo(TerminalControl.LevelOf(node));
             if (__state == null) return;
             __instance.moonsCatalogueList = __state;
             string[] lines = __result.Split('\n');

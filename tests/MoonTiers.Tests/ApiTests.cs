@@ -65,9 +65,10 @@ namespace MoonTiers.Tests
             MoonTiersAPI.OnMoonApplied += listener;
             MoonTiersAPI.OnMoonApplied += faulty;
             string log;
-            try { log = game.Play("nimbus", "confirm"); }
+            try { log = game.Play("titan", "confirm", "nimbus", "confirm"); }
             finally { MoonTiersAPI.OnMoonApplied -= listener; MoonTiersAPI.OnMoonApplied -= faulty; }
             Assert.Contains((nimbus, 3f), applied);
+            Assert.Contains((game.Level("8 Titan"), -1f), applied);
             Assert.Contains("An OnMoonApplied listener threw: System.InvalidOperationException: listener fault", log);
             Assert.Equal(3f, MoonTiersAPI.GetCurrentTier());
         }

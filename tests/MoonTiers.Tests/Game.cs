@@ -79,7 +79,7 @@ namespace MoonTiers.Tests
         /// <summary>Edits a setting in one of the config files, as a player with a text editor would.</summary>
         public void Set(string file, string section, string key, string value) => Set(Dir, file, section, key, value);
 
-        static void Set(string dir, string file, string section, string key, string value)
+        public static void Set(string dir, string file, string section, string key, string value)
         {
             string path = Path.Combine(dir, "BepInEx", "config", file);
             Directory.CreateDirectory(Path.GetDirectoryName(path));

@@ -149,5 +149,61 @@ namespace MoonTiers.Tests
             Assert.Contains("Loaded 2 permanently purchased moon(s) from the save.", again.Startup);
             Assert.Contains("* Nimbus [OWNED]", again.Type("moons"));
         }
+
+        [Fact]
+        public void A_route_page_shows_the_moon_info_its_switches_ask_for()
+        {
+            using var game = Game.With();
+            Assert.Contains("ROUTING TO Nimbus: scrap 12-15 | value x1 | interiors Facility 50%, Mansion 50% | power 7 inside / 6 outside / 4 daytime\n",
+                game.Type("nimbus"));
+            Assert.DoesNotContain("ROUTING TO", game.Type("titan"));
+            game.Set(Game.General, "C. Terminal Display", "Show Size", "true");
+            game.Set(Game.General, "C. Terminal Display", "Show Scrap", "false");
+            game.Set(Game.Moons, "Nimbus", "Min Total Scrap Value", "300");
+            game.Set(Game.Moons, "Nimbus", "Max Total Scrap Value", "500");
+            game.Set(Game.Moons, "Nimbus", "Interiors", "Facility:3, #2:1");
+            Assert.Contains("ROUTING TO Nimbus: value 300-500 total | interiors Facility 75%, Mineshaft 25% | power 7 inside / 6 outside / 4 daytime | size x1.3\n",
+                game.Type("nimbus"));
+            game.Set(Game.General, "C. Terminal Display", "Show Moon Info While Routing", "false");
+            Assert.DoesNotContain("ROUTING TO", game.Type("nimbus"));
+        }
+
+        [Fact]
+        public void With_the_master_switch_off_MoonTiers_changes_nothing()
+        {
+            using var game = Game.With((Game.General, "A. General", "Enabled", "false"), (Game.Moons, "Nimbus", "Hidden", "true"),
+                (Game.Moons, "Nimbus", "Interior Size", "2.5"), (Game.Moons, "Nimbus", "Route Price", "5"), (Game.Moons, "Verdance", "Locked", "true"));
+            string moons = game.Type("moons");
+            Assert.Contains("* Nimbus (Stormy)", moons);
+            Assert.Contains("* Verdance \n", moons);
+            Assert.Contains("The cost to route to 404 Verdance is 400.", game.Type("verdance"));
+            string nimbus = game.Type("nimbus");
+            Assert.Contains("The cost to route to 77 Nimbus is 250.", nimbus);
+            Assert.DoesNotContain("ROUTING TO", nimbus);
+            string landed = game.Play("confirm", "land");
+            Assert.Contains("Hazard Level: B", landed);
+            Assert.Contains("size 1.30", landed);
+        }
+
+        [Fact]
+        public void Vanilla_moons_are_left_alone_unless_MoonTiers_is_used_on_them()
+        {
+            using var game = Game.With((Game.Moons, "Titan", "Interior Size", "3"));
+            Assert.DoesNotContain("Titan", game.Startup);
+            Assert.Contains("Hazard Level: S+", game.Play("titan", "confirm"));
+            Assert.Contains("size 2.20", game.Type("land"));
+            game.Quit();
+
+            Game.Set(game.Dir, Game.General, "D. Extra", "Use MoonTiers On Vanilla Moons", "true");
+            using var used = new Game(game.Dir, "--credits", "5000");
+            Assert.Contains("Registered moon \"8 Titan\" as [Titan].", used.Startup);
+            Assert.Contains("Hazard Level: 6.00", used.Play("titan", "confirm"));
+            Assert.Contains("size 3.00", used.Play("land", "leave"));
+            used.Set(Game.General, "D. Extra", "Hard Ignore", "true");
+            used.Type("nimbus");
+            Assert.Contains("Hazard Level: S+", used.Play("titan", "confirm"));
+            Assert.Contains("size 2.20", used.Type("land"));
+            Assert.Contains("[Titan]", used.Read(Game.Moons));
+        }
     }
 }

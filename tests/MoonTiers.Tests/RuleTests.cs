@@ -132,5 +132,22 @@ namespace MoonTiers.Tests
             Assert.DoesNotContain("permanently purchased moon(s) from the save", again.Startup);
             Assert.DoesNotContain("[OWNED]", again.Type("moons"));
         }
+
+        [Fact]
+        public void Free_routes_cost_nothing_unless_the_moon_says_otherwise()
+        {
+            using var game = Game.With((Game.General, "A. General", "Purchase Mode", "Free"), (Game.Moons, "Verdance", "Purchase Mode", "Vanilla"));
+            Assert.Contains("Your new balance is 1000.", game.Play("nimbus", "confirm"));
+            Assert.Contains("is 400.", game.Type("verdance"));
+            Assert.Contains("is 700.", game.Type("titan"));
+        }
+
+        [Fact]
+        public void Hard_Ignore_goes_back_off_while_vanilla_moons_are_not_used()
+        {
+            using var game = Game.With((Game.General, "D. Extra", "Hard Ignore", "true"));
+            Assert.Contains("Hard Ignore set back to false", game.Startup);
+            Assert.Contains("Hard Ignore = false", game.Read(Game.General));
+        }
     }
 }
