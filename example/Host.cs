@@ -6,7 +6,6 @@ using System.Linq;
 using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
-using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
@@ -34,9 +33,9 @@ namespace MoonTiers.Example
         public RoundManager Round { get; private set; }
         public Terminal Terminal { get; private set; }
 
+        /// <summary>Needs NetworkManager.Singleton made first: the network role is the starter's choice.</summary>
         public void Start()
         {
-            new NetworkManager(isServer: true);
             Paths.ConfigPath = Path.Combine(dir, "BepInEx", "config");
             string plugins = Path.Combine(dir, "BepInEx", "plugins");
             Directory.CreateDirectory(Paths.ConfigPath);

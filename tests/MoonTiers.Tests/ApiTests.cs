@@ -16,6 +16,7 @@ namespace MoonTiers.Tests
         public HostInProcess()
         {
             Host = new Host(dir, Path.Combine(AppContext.BaseDirectory, "content.txt"), 100000, "LCSaveFile1");
+            new Unity.Netcode.NetworkManager(isServer: true);
             Host.Start();
         }
 

@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 
@@ -39,12 +41,25 @@ namespace MoonTiers.Tests
             Startup = Next();
         }
 
-        /// <summary>A game that starts with these settings already in its files: (file, section, key, value).</summary>
+        /// <summary>A game with 1000 credits that starts with these settings in its files: (file, section, key, value).</summary>
         public static Game With(params (string File, string Section, string Key, string Value)[] settings)
+            => new Game(Folder(settings), "--credits", "1000");
+
+        /// <summary>A new game folder with these settings in its files.</summary>
+        public static string Folder(params (string File, string Section, string Key, string Value)[] settings)
         {
             string dir = Directory.CreateTempSubdirectory("moontiers-").FullName;
             foreach (var s in settings) Set(dir, s.File, s.Section, s.Key, s.Value);
-            return new Game(dir, "--credits", "1000");
+            return dir;
+        }
+
+        public static string FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port.ToString();
         }
 
         public string Type(string line)
@@ -55,6 +70,14 @@ namespace MoonTiers.Tests
 
         /// <summary>Types each line in turn; everything printed for them.</summary>
         public string Play(params string[] lines) => string.Concat(lines.Select(Type));
+
+        /// <summary>Waits until the host has printed the text, between prompts or not.</summary>
+        public void WaitFor(string text)
+        {
+            for (var clock = Stopwatch.StartNew(); clock.Elapsed < TimeSpan.FromSeconds(30); Thread.Sleep(10))
+                lock (output) if (output.ToString().Contains(text)) return;
+            lock (output) throw new TimeoutException($"No \"{text}\"; the host printed:\n" + output);
+        }
 
         /// <summary>The output up to the next prompt.</summary>
         string Next()

@@ -151,6 +151,24 @@ namespace MoonTiers.Tests
         }
 
         [Fact]
+        public void A_joining_client_gets_the_hosts_permanent_purchases()
+        {
+            var permanent = (Game.General, "A. General", "Purchase Mode", "Permanent");
+            string port = Game.FreePort();
+            using var host = new Game(Game.Folder(permanent), "--credits", "1000", "--host", port);
+            using (var first = new Game(Game.Folder(permanent), "--client", port))
+            {
+                first.WaitFor("Received 0 permanently purchased moon(s) from the host.");
+                Assert.DoesNotContain("[OWNED]", first.Type("moons"));
+            }
+            host.Play("nimbus", "confirm");
+            using var client = new Game(Game.Folder(permanent), "--credits", "1000", "--client", port);
+            client.WaitFor("Received 1 permanently purchased moon(s) from the host.");
+            Assert.Contains("* Nimbus [OWNED]", client.Type("moons"));
+            Assert.Contains("Your new balance is 1000.", client.Play("nimbus", "confirm"));
+        }
+
+        [Fact]
         public void A_route_page_shows_the_moon_info_its_switches_ask_for()
         {
             using var game = Game.With();
