@@ -53,6 +53,14 @@ namespace MoonTiers.Tests
             return dir;
         }
 
+        /// <summary>Puts the other mods' stand-ins into the folder's plugins folder.</summary>
+        public static string WithOtherMods(string dir)
+        {
+            Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "plugins"));
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "OtherMods.dll"), Path.Combine(dir, "BepInEx", "plugins", "OtherMods.dll"));
+            return dir;
+        }
+
         public static string FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -79,7 +87,7 @@ namespace MoonTiers.Tests
             lock (output) throw new TimeoutException($"No \"{text}\"; the host printed:\n" + output);
         }
 
-        /// <summary>The output up to the next prompt.</summary>
+        /// <summary>The output up to the next prompt, a "> " that starts a line.</summary>
         string Next()
         {
             for (var clock = Stopwatch.StartNew(); clock.Elapsed < TimeSpan.FromSeconds(30); Thread.Sleep(10))
@@ -87,10 +95,12 @@ namespace MoonTiers.Tests
                 bool exited = process.HasExited;
                 lock (output)
                 {
-                    if (output.Length >= read + 2 && output[^2] == '>' && output[^1] == ' ')
+                    string all = output.ToString();
+                    for (int at = all.IndexOf("> ", read); at >= 0; at = all.IndexOf("> ", at + 1))
                     {
-                        string text = output.ToString(read, output.Length - read - 2);
-                        read = output.Length;
+                        if (at > 0 && all[at - 1] != '\n') continue;
+                        string text = all.Substring(read, at - read);
+                        read = at + 2;
                         return text;
                     }
                     if (exited && clock.Elapsed > TimeSpan.FromSeconds(1)) break;

@@ -17,6 +17,8 @@ namespace MoonTiers.Tests
             Assert.Contains("Locked Tag = [LOCKED]", general);
             Assert.Contains("Scrap Count Scaling = FollowInteriorSize", general);
             Assert.Contains("[Nimbus]", game.Read(Game.Moons));
+            Assert.DoesNotContain("LethalLevelLoader", game.Startup);
+            Assert.DoesNotContain("These mods also control moon prices", game.Startup);
         }
 
         [Fact]
@@ -222,6 +224,31 @@ namespace MoonTiers.Tests
             Assert.Contains("Hazard Level: S+", used.Play("titan", "confirm"));
             Assert.Contains("size 2.20", used.Type("land"));
             Assert.Contains("[Titan]", used.Read(Game.Moons));
+        }
+
+        [Fact]
+        public void LethalLevelLoader_carries_the_route_prices_and_gives_the_base_prices()
+        {
+            using var game = new Game(Game.WithOtherMods(Game.Folder((Game.Moons, "Nimbus", "Route Price", "5"))), "--credits", "1000");
+            Assert.Contains("LethalLevelLoader found: route prices will be set through it as well.", game.Startup);
+            Assert.Contains("[Info   :LethalLevelLoader] 77 Nimbus route price 5.", game.Startup);
+            game.Set(Game.Moons, "Nimbus", "Route Price", "-1");
+            string page = game.Type("nimbus");
+            Assert.Contains("77 Nimbus route price 250.", page);
+            Assert.Contains("The cost to route to 77 Nimbus is 250.", page);
+        }
+
+        [Fact]
+        public void MoonsPlus_gives_the_Route_Price_and_the_other_price_mods_are_named()
+        {
+            using var game = new Game(Game.WithOtherMods(Game.Folder((Game.Moons, "Nimbus", "Route Price", "5"))));
+            Assert.Contains("Compatibility enabled: darmuh's MoonsPlus (prices).", game.Startup);
+            Assert.Contains("All 18 game hooks applied.", game.Startup);
+            Assert.Contains("These mods also control moon prices and override MoonTiers' Route Price (and Hidden/Locked/Purchase Mode): " +
+                "LethalMoonUnlocks, MoonsPlus. Set prices in one place only.", game.Startup);
+            string prices = game.Type("moonsplus");
+            Assert.Contains("* 77 Nimbus $5\n", prices);
+            Assert.Contains("* 404 Verdance $400\n", prices);
         }
     }
 }
