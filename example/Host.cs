@@ -72,7 +72,6 @@ namespace MoonTiers.Example
             foreach (Type type in types)
             {
                 var plugin = (BaseUnityPlugin)Activator.CreateInstance(type);
-                Chainloader.PluginInfos[type.GetCustomAttribute<BepInPlugin>().GUID].Instance = plugin;
                 type.GetMethod("Awake", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(plugin, null);
             }
         }

@@ -18,12 +18,10 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -32,14 +30,8 @@ namespace BepInEx
         [Flags]
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
 
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
-        {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
-        }
-
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
+        /// <summary>The host loads every plug-in it finds; dependencies are not checked.</summary>
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { }
     }
 
     public static class Paths
@@ -51,7 +43,6 @@ namespace BepInEx
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; set; }
-        public BaseUnityPlugin Instance { get; set; }
     }
 
     /// <summary>A plug-in's config file (its GUID + .cfg) and log source (its name) come from its [BepInPlugin].</summary>
@@ -108,18 +99,14 @@ namespace BepInEx.Configuration
 
     public abstract class ConfigEntryBase
     {
-        internal ConfigEntryBase(ConfigFile file, string section, string key, string description, object defaultValue)
+        internal ConfigEntryBase(ConfigFile file, string description, object defaultValue)
         {
             ConfigFile = file;
-            Section = section;
-            Key = key;
             Description = description;
             DefaultValue = defaultValue;
         }
 
         public ConfigFile ConfigFile { get; }
-        public string Section { get; }
-        public string Key { get; }
         public string Description { get; }
         public object DefaultValue { get; }
         public abstract object BoxedValue { get; set; }
@@ -155,8 +142,8 @@ namespace BepInEx.Configuration
     {
         T value;
 
-        internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, string description)
-            : base(file, section, key, description, defaultValue)
+        internal ConfigEntry(ConfigFile file, T defaultValue, string description)
+            : base(file, description, defaultValue)
         {
             value = defaultValue;
         }
@@ -202,7 +189,7 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
             if (entries.TryGetValue((section, key), out ConfigEntryBase known)) return (ConfigEntry<T>)known;
-            var entry = new ConfigEntry<T>(this, section, key, defaultValue, description);
+            var entry = new ConfigEntry<T>(this, defaultValue, description);
             entries[(section, key)] = entry;
             if (orphans.Remove((section, key), out string text)) entry.TrySetText(text);
             if (SaveOnConfigSet) Save();

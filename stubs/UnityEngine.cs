@@ -31,8 +31,6 @@ namespace UnityEngine
         {
             lock (all) return all.OfType<T>().ToArray();
         }
-
-        public override string ToString() => name;
     }
 
     public static class Resources
@@ -150,9 +148,7 @@ namespace UnityEngine
 
     public static class Random
     {
-        static System.Random rng = new System.Random();
-
-        public static void InitState(int seed) { rng = new System.Random(seed); }
+        static readonly System.Random rng = new System.Random();
 
         /// <summary>max is left out; with max at or below min, min comes back.</summary>
         public static int Range(int min, int max) => max <= min ? min : rng.Next(min, max);
