@@ -80,6 +80,9 @@ namespace MoonTiers.Tests
             Assert.Contains("Scrap: 2 pieces", game.Type("land"));
             game.Type("leave");
             game.Set(Game.Moons, "Nimbus", "Locked", "true");
+            game.Set(Game.General, "D. Extra", "Reload Config When Routing", "false");
+            Assert.Contains("Nimbus is locked.", game.Type("nimbus"));
+            game.Set(Game.Moons, "Nimbus", "Locked", "false");
             Assert.Contains("Nimbus is locked.", game.Type("nimbus"));
         }
 
