@@ -47,7 +47,7 @@ namespace MoonTiers
         internal static int BasePrice(SelectableLevel level)
         {
             if (LLL.TryOriginalPrice(level, out int price)) return price;
-            RememberBasePrices();
+            if (level != null && !BasePrices.ContainsKey(level)) RememberBasePrices();
             return level != null && BasePrices.TryGetValue(level, out price) ? price : 0;
         }
 
