@@ -151,11 +151,14 @@ namespace MoonTiers
             // When the Base Moon is itself the top tier there is no ladder, so every moon gets the
             // low end and nothing is divided by zero.
             if (highTier <= lowTier) return 0f;
+            // A flat curve (Growth Per Tier and Full Tier Bonus both 1) has no steps to follow, so
+            // it takes even steps instead of dividing zero by zero.
+            float span = ValueCurve(highTier, 0f) - ValueCurve(lowTier, 0f);
             // Tiers below the low end clamp to 0. Nothing above the top exists because the top is
             // the highest enabled tier.
-            return Mathf.Clamp01(shape == CurveShape.Linear
+            return Mathf.Clamp01(shape == CurveShape.Linear || span == 0f
                 ? (tier - lowTier) / (highTier - lowTier)
-                : (ValueCurve(tier, 0f) - ValueCurve(lowTier, 0f)) / (ValueCurve(highTier, 0f) - ValueCurve(lowTier, 0f)));
+                : (ValueCurve(tier, 0f) - ValueCurve(lowTier, 0f)) / span);
         }
 
         // Highest Tier any moon with a section has — the top of the LowHigh ladder.
@@ -172,10 +175,12 @@ namespace MoonTiers
         static float TwoAnchorProgress(float tier, float lowTier, float highTier)
         {
             float G(float t) => ValueCurve(t, 0f);
-            // Two anchors always use the exponential curve. The denominator can't be zero because
-            // GetSetup rejects equal anchor tiers. Example with 1.3 / 1.25, anchors at tiers 1 and
-            // 3, moon at tier 2: (2.64 - 1.625) / (4.29 - 1.625) ≈ 0.38.
-            float progress = (G(tier) - G(lowTier)) / (G(highTier) - G(lowTier));
+            // Two anchors always use the exponential curve. Example with 1.3 / 1.25, anchors at
+            // tiers 1 and 3, moon at tier 2: (2.64 - 1.625) / (4.29 - 1.625) ≈ 0.38. A flat curve
+            // (Growth Per Tier and Full Tier Bonus both 1) takes even steps instead; GetSetup
+            // rejects equal anchor tiers, so that denominator can't be zero.
+            float span = G(highTier) - G(lowTier);
+            float progress = span == 0f ? (tier - lowTier) / (highTier - lowTier) : (G(tier) - G(lowTier)) / span;
             // Unclamped, tiers outside the anchors extrapolate, giving progress below 0 or above
             // 1.
             return StayBetweenAnchors.Value ? Mathf.Clamp01(progress) : progress;
@@ -336,9 +341,10 @@ namespace MoonTiers
 
             if (ScaleScrapCount.Value)
             {
-                int minC = LerpInt(low.MinScrapCount.Value, high.MinScrapCount.Value);
+                // Capped at Max Scrap Count like the one-anchor path, also when extrapolating.
+                int minC = Math.Min(LerpInt(low.MinScrapCount.Value, high.MinScrapCount.Value), MaxScrapCount.Value);
                 Set(e.MinScrapCount, minC);
-                Set(e.MaxScrapCount, Math.Max(minC, LerpInt(low.MaxScrapCount.Value, high.MaxScrapCount.Value)));
+                Set(e.MaxScrapCount, Mathf.Clamp(LerpInt(low.MaxScrapCount.Value, high.MaxScrapCount.Value), minC, MaxScrapCount.Value));
             }
 
             // With two anchors the multiplier is interpolated on its own, not derived from the

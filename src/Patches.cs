@@ -118,8 +118,9 @@ namespace MoonTiers
                                (totalArmed ? $", total target {pendingTarget} ({lo}-{hi})." : ", no total range."));
         }
 
-        // Nothing to undo: arming changes no game state.
-        internal static void Disarm(RoundManager rm) { }
+        // Generation is over: a spawn whose sync was empty or never came leaves nothing armed
+        // for a later, unrelated sync.
+        internal static void Disarm(RoundManager rm) { armed = totalArmed = false; }
 
         internal static void OnValuesSent(int[] values, NetworkObjectReference[] refs)
         {

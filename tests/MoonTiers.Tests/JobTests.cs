@@ -122,6 +122,10 @@ namespace MoonTiers.Tests
             Assert.Contains("Interior Power = 9\n", verdance);
             Assert.Contains("Scrap Value Multiplier = 1.62\n", verdance);
             Assert.Contains("Interior Size = 1.3\n", game.Section("Nimbus"));
+            foreach (var (key, value) in new[] { ("Scrap Count Scaling", "LowHigh"), ("Scrap Count Curve", "Exponential"), ("Growth Per Tier", "1"), ("Full Tier Bonus", "1") })
+                game.Set(Game.General, "Auto Scaling", key, value);
+            game.Type("verdance");
+            Assert.Contains("Min Scrap Count = 120\n", game.Section("Verdance"));
         }
 
         [Fact]

@@ -99,6 +99,10 @@ namespace MoonTiers.Tests
             Assert.Contains("Interior Size = 1.57\n", game.Section("Experimentation"));
             Assert.Contains("Min Scrap Count = 13\n", game.Section("Experimentation"));
             Assert.Contains("Interior Size = 2.2\n", game.Section("Titan"));
+            game.Set(Game.General, "Auto Scaling", "Growth Per Tier", "1");
+            game.Set(Game.General, "Auto Scaling", "Full Tier Bonus", "1");
+            game.Type("titan");
+            Assert.Contains("Interior Size = 1.8\n", game.Section("Experimentation"));
         }
 
         [Fact]
