@@ -33,7 +33,7 @@ namespace MoonTiers
                                    "MoonsPlus", "Moons Plus" };
                 // Matched on the display name, ignoring case, not on GUID; Distinct collapses
                 // duplicate names.
-                var overlapping = BepInEx.Bootstrap.Chainloader.PluginInfos.Values
+                var overlapping = Chainloader.PluginInfos.Values
                     .Select(p => p.Metadata.Name)
                     .Where(n => known.Any(k => string.Equals(n, k, StringComparison.OrdinalIgnoreCase)))
                     .Distinct().ToList();
