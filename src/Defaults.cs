@@ -3,7 +3,7 @@ namespace MoonTiers
     /// <summary>
     /// Defaults of the general settings that Plugin.cs binds.
     /// </summary>
-    internal static class M
+    internal static class Defaults
     {
         internal const string DefaultRiskMapText = "SAFE=0, D=1, C=2, B=3, A=4, S=5, S+=6, S++=7, S+++=8";
         internal const string DefaultSafeAliases = "Safe";

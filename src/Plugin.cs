@@ -75,20 +75,20 @@ namespace MoonTiers
             const string general = "A. General";
             ConfigEnabled = Config.Bind(general, "Enabled", true,
                 "false = MoonTiers does nothing at all (no size/scrap/power/price changes, no hazard letters, original terminal menu).\nHost setting: a connected player always sees the host's value.");
-            RiskLevelMap = Config.Bind(general, "Hazard Level Letters", M.DefaultRiskMapText,
+            RiskLevelMap = Config.Bind(general, "Hazard Level Letters", Defaults.DefaultRiskMapText,
                 "How each Hazard Level letter is worth, for Auto Scaling.\nFormat: letter=number, comma-separated. S is the highest.\nSAFE is the zeropoint moon.");
             PurchaseModeSetting = Config.Bind(general, "Purchase Mode", PurchaseMode.Vanilla,
                 "How moon routing is paid for (a moon section's \"Purchase Mode\" can override this per moon).\n\nVanilla = pay every time you route there.\nPermanent = pay once, route there for free for the rest of the run. Per moon, per save.\nFree = always free. Use this if you want route confirm off. Per moon only.\n\nPermanent sharing (everyone pays once) is on the roadmap.");
-            SafeAliases = Config.Bind(general, "Safe Moon Names", M.DefaultSafeAliases,
+            SafeAliases = Config.Bind(general, "Safe Moon Names", Defaults.DefaultSafeAliases,
                 "The Safe moon can be routed to with these names (commas). SAFE also matches any moon whose Hazard Level letter is SAFE.");
-            UnsafeAliases = Config.Bind(general, "Unsafe Moon Names", M.DefaultUnsafeAliases,
+            UnsafeAliases = Config.Bind(general, "Unsafe Moon Names", Defaults.DefaultUnsafeAliases,
                 "Names that route to every hazardous moon (anything that isn't SAFE). Comma-separated.");
-            AllAliases = Config.Bind(general, "All Moon Names", M.DefaultAllAliases,
+            AllAliases = Config.Bind(general, "All Moon Names", Defaults.DefaultAllAliases,
                 "Names that route to every moon. Comma-separated.");
             // FormatTier passes this text to string.Format with the invariant culture, so the
             // decimal point is always '.'; if the text throws FormatException, "0.00" is used
             // instead.
-            TierFormat = Config.Bind(general, "Hazard Level Format", M.DefaultTierFormat,
+            TierFormat = Config.Bind(general, "Hazard Level Format", Defaults.DefaultTierFormat,
                 "How a moon's Tier number is written in the Hazard Level slot. Composite .NET format text, {0} being the Tier: \"{0:0.00}\" = 6.28. Per-moon override: Tier Format.");
             WriteReferenceFile = Config.Bind(general, "Write Reference File", true,
                 "Writes MoonTiers_Reference.txt in the BepInEx config folder every launch, listing every interior, enemy and scrap item you can name in the moon files. Safe to delete.");
@@ -98,17 +98,17 @@ namespace MoonTiers
                 "When on, a moon's scrap/power/size/price are worked out from its Tier number and applied every time a save loads.\nWhen off, moons keep whatever you write in their files.");
             // The numbers in front of the setting names keep them in this order inside the
             // section, for the same sorting reason as the section letters.
-            BaseScrap = Config.Bind(scaling, "1. Scrap", M.DefaultBaseScrap,
+            BaseScrap = Config.Bind(scaling, "1. Scrap", Defaults.DefaultBaseScrap,
                 "AVERAGE number of scrap pieces on the given moon. Applies every time a save loads (per moon).\n\nYou can write simple math, too!  There is a handy calculator main page in the GitHub, Nexus page and Thunderstore page.\n- One number = average pieces\n- A range like 25-40 (number of pieces)\n- A % range like 100-200% (of vanilla scrap)\nMath is allowed, like 25+5. Separate moons with commas; the last value is used for any moon named afterwards.");
-            BasePower = Config.Bind(scaling, "2. Power", M.DefaultBasePower,
+            BasePower = Config.Bind(scaling, "2. Power", Defaults.DefaultBasePower,
                 "The total MAX POWER cost of enemies that can spawn for a given moon. Applies every time a save loads (per moon).\n\nYou can write simple math, too!\n- One number = average total level difficulty\n- A range like 25-40\n- A % range like 100-200% (of prior level/vanilla enemy difficulty values)\nMath is allowed, like 25+5. Separate moons with commas; the last value is used for any moon named afterwards.");
-            BaseSize = Config.Bind(scaling, "3. Size", M.DefaultBaseSize,
+            BaseSize = Config.Bind(scaling, "3. Size", Defaults.DefaultBaseSize,
                 "Interior map size (1.0 = vanilla size). Applies every time a save loads (per moon).\n\nWe care about MAP SIZE, not scrap spread count. Spreading scrap out further might take effort. Size changes allow you to adjust this as desired.\n\nYou can write simple math, too!\n- One number = size multiplier (1.0 = vanilla)\n- A range like 1-2\nMath is allowed, like 0.5+2. Separate moons with commas; the last value is used for any moon named afterwards.");
             // Unlike the other Auto Scaling values, this defaults to blank, so Auto Scaling leaves
             // each moon's own Route Price alone unless a formula is written here.
             BasePrice = Config.Bind(scaling, "4. Price", "",
                 "MOON PURCHASE/ROUTE PRICE (like a toll to the moon). Applies every time a save loads (per moon, saved back into that moon's file).\nLeave blank (the default) to just keep whatever you write in each moon's Route Price.\n\nOptional formula — AVERAGE toll in credits, without the B. Exponent:\n- 100   (every unscaled moon costs about 100 credits)\n- 5-10  (every moon at about 5-10 credits)\n- A % range like 100-200% (of real vanilla prices)\nMath is allowed, like 10%+5 (what???). Separate moons with commas; the last value is used for any moon named afterwards.");
-            Exponent = Config.Bind(scaling, "5. Exponent", M.DefaultExponent,
+            Exponent = Config.Bind(scaling, "5. Exponent", Defaults.DefaultExponent,
                 "Strength of the non-linear (Tier-based) scaling. Applies every time a save loads.\nAt 1.6, S-tier moons are noticeably larger, have more power, and cost noticeably more than F-tier moons, scaling upwards on a curve.\n\nHigher Exponent = massive gap between higher tier moons = power creep.");
             ScrapValueMin = Config.Bind(scaling, "6. Scrap Value Min", "",
                 "OPTIONAL: every piece of scrap must spawn at least this many credits in value. Applies every time a save loads (per moon).\n\nBlank (default): scrap halts when total value of all scrap appears. This suddenly stops spawning in specfic scrap value saves (see vanilla minValue/maxValue standards of items).\n- Example: It chooses to stop spawning scrap worth 9 credits to force spawn a scrap worth 10 credits. However sometimes, it's better to spawn a scrap worth 12 credits. This rubberbanding does not occur with this option unticked.\n\n- ANY kind of rounding or clean filtering will inadvertantly create that rubberbanding issue as a result of overshooting the target amount by too much.\nYou can write simple math, too! Separate moons with commas; the last value is used for any moon named afterwards.\nThe lowest moons produce some very cheap, low-value scrap!");
