@@ -616,7 +616,7 @@ namespace MoonTiers
         /// A game's own moon while "Use MoonTiers On Vanilla Moons" is off or Hard Ignore is on.
         /// </summary>
         internal static bool LeftAlone(SelectableLevel level)
-            => (!Plugin.IgnoreDefaultMoons.Value || Plugin.HardIgnoreDefaultMoons.Value) && VanillaMoons.Contains(TerminalControl.ShortName(level.PlanetName));
+            => (!Plugin.UseOnVanillaMoons.Value || Plugin.HardIgnoreDefaultMoons.Value) && VanillaMoons.Contains(TerminalControl.ShortName(level.PlanetName));
 
         // Two moons with the same name would both write to one section, and whichever saved
         // last would overwrite the other. Nobody opens a config file to see that happen.

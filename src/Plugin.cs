@@ -49,7 +49,7 @@ namespace MoonTiers
         public static ConfigEntry<bool> ShowSize;
 
         // Compatibility switches.
-        public static ConfigEntry<bool> IgnoreDefaultMoons;
+        public static ConfigEntry<bool> UseOnVanillaMoons;
         public static ConfigEntry<bool> HardIgnoreDefaultMoons;
         public static ConfigEntry<bool> ReloadOnRoute;
 
@@ -125,7 +125,7 @@ namespace MoonTiers
             ShowSize = Config.Bind(info, "Show Size", false, "Add the interior size multiplier.");
 
             const string extra = "D. Extra";
-            IgnoreDefaultMoons = Config.Bind(extra, "Use MoonTiers On Vanilla Moons", false,
+            UseOnVanillaMoons = Config.Bind(extra, "Use MoonTiers On Vanilla Moons", false,
                 "OPTIONAL, default off: false = this mod never touches the game's own original\nmoons (Experimentation, Assurance, Vow, March, Adamance, Gloom, Liquidation, Dine,\nOffense, Rend, Titan) — they keep their normal hazard letter, size, scrap and\nprice, and don't eat a MoonTiers.Moons.cfg section.\ntrue = treat those vanilla moons like any other moon, fully controlled by the\nconfig file (a section is created for each) and counted by Auto Scaling.\nHost setting: a connected player always sees the host's value.");
             HardIgnoreDefaultMoons = Config.Bind(extra, "Hard Ignore",
                 false,
@@ -134,7 +134,7 @@ namespace MoonTiers
                 "true = the host reloads MoonTiers.Moons.cfg from disk and reapplies everything every time a route confirm window opens, so edits take effect without waiting for the next save load. Takes effect with a one-screen delay (the game asks while the ship is parked above the planet and applies destinations a screen later). Only other moons reload; the one you are at keeps the values it arrived with.");
 
             // Hard Ignore only restores vanilla moons that MoonTiers is used on.
-            if (HardIgnoreDefaultMoons.Value && !IgnoreDefaultMoons.Value)
+            if (HardIgnoreDefaultMoons.Value && !UseOnVanillaMoons.Value)
             {
                 HardIgnoreDefaultMoons.Value = false;
                 Log.LogInfo("Hard Ignore set back to false: Use MoonTiers On Vanilla Moons is off, so the vanilla moons already keep their own values.");
