@@ -30,7 +30,7 @@ namespace MoonTiers
         {
             // Every patch in this class goes through this one instance, so all of them share this
             // Harmony ID.
-            harmony = new Harmony("bribetro.MoonTiers");
+            harmony = new Harmony(Plugin.GUID);
 
             Patch(typeof(MenuManager), "Start", typeof(Patches), postfix: "MenuManager_Start");
 

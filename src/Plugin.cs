@@ -12,10 +12,6 @@ namespace MoonTiers
     [BepInDependency("BMX.LobbyCompatibility", BepInDependency.DependencyFlags.HardDependency)]
     public partial class Plugin : BaseUnityPlugin
     {
-        public const string PluginGuid = GUID;
-        public const string PluginName = "MoonTiers";
-        public const string PluginVersion = "2.0.4";
-
         // General settings and lists, in plain English.
         public static ConfigEntry<bool> ConfigEnabled;
         /// <summary>
@@ -158,7 +154,7 @@ namespace MoonTiers
             MoonManager.Reload();
 
             Hooks.ApplyAll();
-            Log.LogInfo("MoonTiers 2.0.4 loaded.");
+            Log.LogInfo($"{NAME} {VERSION} loaded.");
             WarnAboutPriceMods();
         }
     }
