@@ -12,7 +12,7 @@ namespace MoonTiers
     /// </summary>
     internal static class AutoScaling
     {
-        const string S = "Auto Scaling";
+        const string Section = "Auto Scaling";
 
         internal static ConfigEntry<bool> Enabled, StayBetweenAnchors, ScaleScrapCount, ScaleValueMultiplier, ScaleTotalValue, ScalePower, ScaleInteriorSize, ScaleRoutePrice;
         internal static ConfigEntry<string> BaseMoon, PeakMoon;
@@ -31,57 +31,57 @@ namespace MoonTiers
 
         internal static void Bind(ConfigFile c)
         {
-            Enabled = c.Bind(S, "Enabled", false, "true = every moon with \"Auto Scale = true\" has its values worked out from its Tier and written into its section.\nTo hand-tune one moon, set its Auto Scale to false.");
+            Enabled = c.Bind(Section, "Enabled", false, "true = every moon with \"Auto Scale = true\" has its values worked out from its Tier and written into its section.\nTo hand-tune one moon, set its Auto Scale to false.");
 
-            BaseMoon = c.Bind(S, "Base Moon", "Experimentation", "The reference moon. Tune its section by hand; every other moon is worked out from it. It is never changed itself.\nUse the moon's name as shown in the moons config, e.g. Experimentation.");
-            PeakMoon = c.Bind(S, "Peak Moon", "", "Optional. Leave EMPTY to scale everything up from the Base Moon alone (recommended).\nSet it to a moon's name (e.g. Lua) to instead place every moon's values between the Base Moon's and that moon's hand-tuned values.");
+            BaseMoon = c.Bind(Section, "Base Moon", "Experimentation", "The reference moon. Tune its section by hand; every other moon is worked out from it. It is never changed itself.\nUse the moon's name as shown in the moons config, e.g. Experimentation.");
+            PeakMoon = c.Bind(Section, "Peak Moon", "", "Optional. Leave EMPTY to scale everything up from the Base Moon alone (recommended).\nSet it to a moon's name (e.g. Lua) to instead place every moon's values between the Base Moon's and that moon's hand-tuned values.");
 
-            Growth = c.Bind(S, "Growth Per Tier", 1.3f, "Scrap value grows by this, compounding, for every 1.00 of tier above the Base Moon (6.28 counts as 6.28). 1.3 = +30% per tier.");
-            FullTierBonus = c.Bind(S, "Full Tier Bonus", 1.25f, "Extra scrap value multiplier every time a moon reaches a new FULL tier (2.00, 3.00...). 1 = no bonus.");
+            Growth = c.Bind(Section, "Growth Per Tier", 1.3f, "Scrap value grows by this, compounding, for every 1.00 of tier above the Base Moon (6.28 counts as 6.28). 1.3 = +30% per tier.");
+            FullTierBonus = c.Bind(Section, "Full Tier Bonus", 1.25f, "Extra scrap value multiplier every time a moon reaches a new FULL tier (2.00, 3.00...). 1 = no bonus.");
 
-            SizePerTier = c.Bind(S, "Interior Size Per Tier", 0.2f, "One anchor only: Interior Size added per 1.00 of tier above the Base Moon (linear). 0.2 with a 1.0 base -> tier 6 = 2.0.");
-            MaxInteriorSize = c.Bind(S, "Max Interior Size", 3.0f, "Interior Size never goes above this. Vanilla's biggest is about 2.35.");
+            SizePerTier = c.Bind(Section, "Interior Size Per Tier", 0.2f, "One anchor only: Interior Size added per 1.00 of tier above the Base Moon (linear). 0.2 with a 1.0 base -> tier 6 = 2.0.");
+            MaxInteriorSize = c.Bind(Section, "Max Interior Size", 3.0f, "Interior Size never goes above this. Vanilla's biggest is about 2.35.");
 
-            CountMode = c.Bind(S, "Scrap Count Scaling", CountScaling.FollowInteriorSize,
+            CountMode = c.Bind(Section, "Scrap Count Scaling", CountScaling.FollowInteriorSize,
                 "One anchor only.\n" +
                       "LowHigh            = Base Moon's Min/Max Scrap Count is the low end, High Min/Max Scrap Count below is what the HIGHEST-tier moon gets,\n" +
                       "                     and every moon in between climbs from low to high by tier.\n" +
                       "FollowInteriorSize = scrap count grows with interior size so scrap density matches the Base Moon (42-48 at 1.0 -> 84-96 at 2.0).");
-            HighMinCount = c.Bind(S, "High Min Scrap Count", 120, "LowHigh: the highest-tier moon's Min Scrap Count.");
-            HighMaxCount = c.Bind(S, "High Max Scrap Count", 139, "LowHigh: the highest-tier moon's Max Scrap Count.");
-            CountCurve = c.Bind(S, "Scrap Count Curve", CurveShape.Linear, "LowHigh: Linear = even steps per tier. Exponential = small steps low, big steps near the top (uses Growth Per Tier / Full Tier Bonus).");
+            HighMinCount = c.Bind(Section, "High Min Scrap Count", 120, "LowHigh: the highest-tier moon's Min Scrap Count.");
+            HighMaxCount = c.Bind(Section, "High Max Scrap Count", 139, "LowHigh: the highest-tier moon's Max Scrap Count.");
+            CountCurve = c.Bind(Section, "Scrap Count Curve", CurveShape.Linear, "LowHigh: Linear = even steps per tier. Exponential = small steps low, big steps near the top (uses Growth Per Tier / Full Tier Bonus).");
 
-            TotalMode = c.Bind(S, "Total Scrap Value Scaling", TotalScaling.Curve,
+            TotalMode = c.Bind(Section, "Total Scrap Value Scaling", TotalScaling.Curve,
                 "One anchor only, used when Scale Min/Max Total Scrap Value is on.\n" +
                       "Curve   = Base Moon's Min/Max Total Scrap Value x the exponential value curve (Growth Per Tier / Full Tier Bonus).\n" +
                       "          1000 at tier 1 -> ~29,921 at tier 8 with 1.3 / 1.25.\n" +
                       "LowHigh = Base Moon's total is the low end, High Min/Max Total Scrap Value is what the HIGHEST-tier moon gets, in between climbs by tier.");
-            HighMinTotal = c.Bind(S, "High Min Total Scrap Value", -1, "LowHigh: the highest-tier moon's Min Total Scrap Value. -1 = not set.");
-            HighMaxTotal = c.Bind(S, "High Max Total Scrap Value", -1, "LowHigh: the highest-tier moon's Max Total Scrap Value. -1 = not set.");
-            TotalCurve = c.Bind(S, "Total Scrap Value Curve", CurveShape.Exponential, "LowHigh: Linear = even steps per tier. Exponential = small steps low, big steps near the top (uses Growth Per Tier / Full Tier Bonus).");
+            HighMinTotal = c.Bind(Section, "High Min Total Scrap Value", -1, "LowHigh: the highest-tier moon's Min Total Scrap Value. -1 = not set.");
+            HighMaxTotal = c.Bind(Section, "High Max Total Scrap Value", -1, "LowHigh: the highest-tier moon's Max Total Scrap Value. -1 = not set.");
+            TotalCurve = c.Bind(Section, "Total Scrap Value Curve", CurveShape.Exponential, "LowHigh: Linear = even steps per tier. Exponential = small steps low, big steps near the top (uses Growth Per Tier / Full Tier Bonus).");
 
-            MaxScrapCount = c.Bind(S, "Max Scrap Count", 300, "Scrap count never goes above this.");
+            MaxScrapCount = c.Bind(Section, "Max Scrap Count", 300, "Scrap count never goes above this.");
 
-            PowerPerTier = c.Bind(S, "Enemy Power Per Tier", 0.25f, "One anchor only: enemy power added per 1.00 of tier, as a share of the Base Moon's (0.25 = +25% of base per tier, linear).");
+            PowerPerTier = c.Bind(Section, "Enemy Power Per Tier", 0.25f, "One anchor only: enemy power added per 1.00 of tier, as a share of the Base Moon's (0.25 = +25% of base per tier, linear).");
 
-            PricePerTier = c.Bind(S, "Route Price Per Tier", 0, "One anchor only: credits added to the Base Moon's route price per 1.00 of tier. 0 = prices aren't touched.");
+            PricePerTier = c.Bind(Section, "Route Price Per Tier", 0, "One anchor only: credits added to the Base Moon's route price per 1.00 of tier. 0 = prices aren't touched.");
 
-            StayBetweenAnchors = c.Bind(S, "Stay Between Anchors", true, "Two anchors only: moons outside the two tiers get the nearest anchor's values instead of going past them.");
+            StayBetweenAnchors = c.Bind(Section, "Stay Between Anchors", true, "Two anchors only: moons outside the two tiers get the nearest anchor's values instead of going past them.");
 
-            ScaleValueMultiplier = c.Bind(S, "Scale Value Multiplier", true,
+            ScaleValueMultiplier = c.Bind(Section, "Scale Value Multiplier", true,
                 "Fill in each moon's Scrap Value Multiplier.\n" +
                       "With Scale Min/Max Total Scrap Value on, it's locked to the totals: it shows the resulting value PER PIECE vs the Base Moon\n" +
                       "(total growth / extra scrap from size), and the totals do the actual work.\n" +
                       "With totals off, it's the exponential curve itself and every piece rolls that much higher.");
-            ScaleTotalValue = c.Bind(S, "Scale Min/Max Total Scrap Value", true,
+            ScaleTotalValue = c.Bind(Section, "Scale Min/Max Total Scrap Value", true,
                 "Fill in each moon's Min/Max Total Scrap Value (Base Moon's total x value curve x extra scrap from size; two anchors: between the anchors' totals).\n" +
                       "Every piece's value is then filled in automatically so the moon adds up to exactly that. Needs the Base Moon's Min/Max Total Scrap Value set.\n" +
                       "When a moon has a total range, the total REPLACES the multiplier's effect (pieces are rescaled to hit the total).\n" +
                       "Turn this off to let Scale Value Multiplier decide value; scaled moons' totals are then reset to -1.");
-            ScaleScrapCount = c.Bind(S, "Scale Scrap Count", true, "Fill in Min/Max Scrap Count.");
-            ScaleInteriorSize = c.Bind(S, "Scale Interior Size", true, "Fill in Interior Size.");
-            ScalePower = c.Bind(S, "Scale Enemy Power", true, "Fill in Interior, Exterior and Daytime Power.");
-            ScaleRoutePrice = c.Bind(S, "Scale Route Price", false, "Fill in Route Price.");
+            ScaleScrapCount = c.Bind(Section, "Scale Scrap Count", true, "Fill in Min/Max Scrap Count.");
+            ScaleInteriorSize = c.Bind(Section, "Scale Interior Size", true, "Fill in Interior Size.");
+            ScalePower = c.Bind(Section, "Scale Enemy Power", true, "Fill in Interior, Exterior and Daytime Power.");
+            ScaleRoutePrice = c.Bind(Section, "Scale Route Price", false, "Fill in Route Price.");
         }
 
         static MoonEntry Find(string name, out SelectableLevel level)
@@ -238,7 +238,7 @@ namespace MoonTiers
                     // In LowHigh mode the count factor is re-derived from the counts actually
                     // produced, so the per-piece multiplier spreads totals over the real count.
                     // Example: base 42-48 (mid 45) -> 84-96 (mid 90) gives 2.
-                    countFactor = baseMid > 0 ? ((float)(minC + maxC) / 2f) / baseMid : 1f;
+                    countFactor = baseMid > 0 ? (minC + maxC) / 2f / baseMid : 1f;
                 }
                 else
                 {
@@ -302,7 +302,7 @@ namespace MoonTiers
                 float baseMid = (b.MinTotalScrapValue.Value + b.MaxTotalScrapValue.Value) / 2f;
                 // LowHigh totals already include the growth, so the ratio comes from the total
                 // midpoints, not the curve.
-                ratio = baseMid > 0 ? ((float)(minT + maxT) / 2f) / baseMid : 1f; // totals already carry the curve
+                ratio = baseMid > 0 ? (minT + maxT) / 2f / baseMid : 1f; // totals already carry the curve
             }
             else
             {
