@@ -420,7 +420,7 @@ namespace MoonTiers
         /// </summary>
         private static List<(string Name, int Num)> ParseList(string text, string moon, string key)
         {
-            List<(string, int)> raw = new List<(string, int)>();
+            List<(string Name, int Num)> raw = new List<(string Name, int Num)>();
             if (string.IsNullOrWhiteSpace(text)) return raw;
 
             foreach (string piece in text.Split(','))
@@ -441,22 +441,22 @@ namespace MoonTiers
         private static List<SpawnableEnemyWithRarity> BuildEnemies(string text, string moon, string key)
         {
             List<SpawnableEnemyWithRarity> result = new List<SpawnableEnemyWithRarity>();
-            foreach ((string, int) e in ParseList(text, moon, key))
+            foreach ((string Name, int Num) e in ParseList(text, moon, key))
             {
                 // On a miss, every loaded asset is indexed and the lookup is tried once more, so
                 // modded enemies that were not in any moon's list are still found.
-                if (!EnemyLookup.TryGetValue(e.Item1, out EnemyType type))
+                if (!EnemyLookup.TryGetValue(e.Name, out EnemyType type))
                 {
                     IndexAllLoadedAssets();
-                    if (!EnemyLookup.TryGetValue(e.Item1, out type))
+                    if (!EnemyLookup.TryGetValue(e.Name, out type))
                     {
-                        Plugin.Log.LogWarning($"[{moon}] {key}: no enemy called \"{e.Item1}\". Check MoonTiers_Reference.txt. Skipped.");
+                        Plugin.Log.LogWarning($"[{moon}] {key}: no enemy called \"{e.Name}\". Check MoonTiers_Reference.txt. Skipped.");
                         continue;
                     }
                 }
                 SpawnableEnemyWithRarity spawn = AccessTools.CreateInstance<SpawnableEnemyWithRarity>();
                 spawn.enemyType = type;
-                spawn.rarity = e.Item2;
+                spawn.rarity = e.Num;
                 result.Add(spawn);
             }
             return result;
@@ -465,20 +465,20 @@ namespace MoonTiers
         private static List<SpawnableItemWithRarity> BuildItems(string text, string moon)
         {
             List<SpawnableItemWithRarity> result = new List<SpawnableItemWithRarity>();
-            foreach ((string, int) e in ParseList(text, moon, "ScrapItems"))
+            foreach ((string Name, int Num) e in ParseList(text, moon, "ScrapItems"))
             {
-                if (!ItemLookup.TryGetValue(e.Item1, out Item item))
+                if (!ItemLookup.TryGetValue(e.Name, out Item item))
                 {
                     IndexAllLoadedAssets();
-                    if (!ItemLookup.TryGetValue(e.Item1, out item))
+                    if (!ItemLookup.TryGetValue(e.Name, out item))
                     {
-                        Plugin.Log.LogWarning($"[{moon}] ScrapItems: no scrap item called \"{e.Item1}\". Skipped.");
+                        Plugin.Log.LogWarning($"[{moon}] ScrapItems: no scrap item called \"{e.Name}\". Skipped.");
                         continue;
                     }
                 }
                 SpawnableItemWithRarity spawn = AccessTools.CreateInstance<SpawnableItemWithRarity>();
                 spawn.spawnableItem = item;
-                spawn.rarity = e.Item2;
+                spawn.rarity = e.Num;
                 result.Add(spawn);
             }
             return result;
@@ -488,17 +488,17 @@ namespace MoonTiers
         {
             List<string> interiors = GetInteriorNames();
             List<IntWithRarity> result = new List<IntWithRarity>();
-            foreach ((string, int) e in ParseList(text, moon, "Interiors"))
+            foreach ((string Name, int Num) e in ParseList(text, moon, "Interiors"))
             {
-                int id = ResolveInterior(e.Item1, interiors);
+                int id = ResolveInterior(e.Name, interiors);
                 if (id < 0)
                 {
-                    Plugin.Log.LogWarning($"[{moon}] Interiors: no interior called \"{e.Item1}\". Check MoonTiers_Reference.txt. Skipped.");
+                    Plugin.Log.LogWarning($"[{moon}] Interiors: no interior called \"{e.Name}\". Check MoonTiers_Reference.txt. Skipped.");
                     continue;
                 }
                 IntWithRarity f = AccessTools.CreateInstance<IntWithRarity>();
                 f.id = id;
-                f.rarity = e.Item2;
+                f.rarity = e.Num;
                 result.Add(f);
             }
             // Only warns; Apply decides to fall back to the original interiors.
