@@ -15,14 +15,14 @@ namespace MoonTiers
     public static class MoonTiersAPI
     {
         /// <summary>
-        /// Fires after MoonTiers applies its values to a moon (including the <-1> "nothing special" case,
+        /// Fires after MoonTiers applies its values to a moon (including the <c>-1</c> "nothing special" case,
         /// which covers SelectableLevels MoonTiers doesn't know about - e.g. other mods' moons).
         /// Parameters: the level, and its tier index, or -1 if MoonTiers isn't handling it.
         /// Subscribers must not throw - MoonTiers catches and logs the exception, but call order across mods is not promised.
         /// </summary>
         public static event Action<SelectableLevel, float> OnMoonApplied;
 
-        /// <summary>The moon's tier index (the integer part is its tier number), or <-1> if MoonTiers isn't handling it.</summary>
+        /// <summary>The moon's tier index (the integer part is its tier number), or <c>-1</c> if MoonTiers isn't handling it.</summary>
         public static float GetTier(SelectableLevel level)
         {
             // A null level, an unregistered level and a registered but disabled moon all report
@@ -43,7 +43,7 @@ namespace MoonTiers
         /// <summary>Every registered moon and its tier index. Empty until moons have been registered.</summary>
         public static IReadOnlyDictionary<SelectableLevel, float> GetAllTiers()
             => MoonManager.Entries.Keys.ToDictionary(l => l, GetTier);
-        /// <summary>The tier of the moon you're currently routed to / standing on, or <-1>.</summary>
+        /// <summary>The tier of the moon you're currently routed to / standing on, or <c>-1</c>.</summary>
         public static float GetCurrentTier()
             => GetTier(StartOfRound.Instance != null ? StartOfRound.Instance.currentLevel : null);
 
