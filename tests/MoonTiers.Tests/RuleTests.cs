@@ -4,7 +4,7 @@ using Xunit;
 
 namespace MoonTiers.Tests
 {
-    /// <summary>The rules, branches and error paths that the jobs rest on, played through the example host.</summary>
+    /// <summary>The rules, branches and error paths that the features rest on, played through the example host.</summary>
     public class RuleTests
     {
         static (string, string, string, string) Nimbus(string key, string value) => (Game.Moons, "Nimbus", key, value);

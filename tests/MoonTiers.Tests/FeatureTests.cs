@@ -3,8 +3,8 @@ using Xunit;
 
 namespace MoonTiers.Tests
 {
-    /// <summary>One test a job, each played through the example host.</summary>
-    public class JobTests
+    /// <summary>One test a feature, each played through the example host.</summary>
+    public class FeatureTests
     {
         [Fact]
         public void Load_binds_the_settings_creates_the_moon_file_and_applies_every_hook()
